@@ -61,9 +61,9 @@ namespace Zalravo
             return () => avisos;
         }
 
-        private static Control Controle(Form dlg, string rotulo) => dlg.Controls[dlg.Controls.IndexOf(dlg.Controls.Cast<Control>().First(c => c.Text == rotulo)) + 1];
+        private static ComboBox Combo(Form dlg, string rotulo) => (ComboBox)dlg.Controls[dlg.Controls.IndexOf(dlg.Controls.Cast<Control>().First(c => c.Text == rotulo)) + 1];
 
-        private static string[] Nomes(Form dlg, string rotulo) => ((ComboBox)Controle(dlg, rotulo)).Items.Cast<Autodesk.Aec.DatabaseServices.Entity>().Select(o => o.Name).ToArray();
+        private static string[] Nomes(Form dlg, string rotulo) => Combo(dlg, rotulo).Items.Cast<Autodesk.Aec.DatabaseServices.Entity>().Select(o => o.Name).ToArray();
 
         private static void Exportar(Form dlg, string caminho)
         {
@@ -139,7 +139,7 @@ namespace Zalravo
                 Assert.Equal("Projeto A", dlg.SuperficieProjeto.Name);
                 dlg.Controls.OfType<TextBox>().Single().Text = "eixo.zalravo";
 
-                ((ComboBox)Controle(dlg, "Alinhamento Horizontal")).SelectedIndex = 1;
+                Combo(dlg, "Alinhamento Horizontal").SelectedIndex = 1;
                 Assert.Equal(new[] { "EG Eixo B" }, Nomes(dlg, "Perfil do Terreno"));
                 Assert.Equal(new[] { "FG Eixo B" }, Nomes(dlg, "Projeto Vertical"));
                 Assert.Equal(new[] { "Corredor Eixo B" }, Nomes(dlg, "Corredor"));
