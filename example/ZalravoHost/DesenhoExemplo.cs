@@ -34,7 +34,11 @@ namespace Zalravo
             var terreno = new TinSurface("Terreno Natural", pontosTerreno, Triangulos(74, 30));
             db.Add(terreno);
 
-            var perfilTerreno = Estacas(eixo, 10).Select(e => (e, terreno.FindElevationAtXY(Ponto(eixo, e, 0).X, Ponto(eixo, e, 0).Y))).ToArray();
+            var perfilTerreno = Estacas(eixo, 10).Select(e =>
+            {
+                Point2d p = Ponto(eixo, e, 0);
+                return (e, terreno.FindElevationAtXY(p.X, p.Y));
+            }).ToArray();
             db.Add(new Profile("Terreno - Eixo Principal", eixoId, ProfileType.EG, perfilTerreno));
             var greide = new Profile("Greide - Eixo Principal", eixoId, ProfileType.FG, (0, 100.2), (eixo.EndingStation, 99.0));
             db.Add(greide);

@@ -26,16 +26,17 @@ namespace Zalravo
             Console.Write("Command: ");
             for (string linha; (linha = Console.ReadLine()) != null; Console.Write("Command: "))
             {
-                if (linha.Trim() == "")
+                string nome = linha.Trim();
+                if (nome == "")
                     continue;
-                if (!comandos.ContainsKey(linha.Trim()))
+                if (!comandos.ContainsKey(nome))
                 {
-                    Console.WriteLine($"Comando desconhecido: \"{linha.Trim()}\".");
+                    Console.WriteLine($"Comando desconhecido: \"{nome}\".");
                     continue;
                 }
                 try
                 {
-                    ExecutarComando(comandos, linha.Trim());
+                    ExecutarComando(comandos, nome);
                 }
                 catch (TargetInvocationException erro)
                 {
