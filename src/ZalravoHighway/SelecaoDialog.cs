@@ -222,7 +222,7 @@ namespace Zalravo
 
         private void BtnOk_Click(object sender, EventArgs e)
         {
-            if (AlinhamentoSelecionado == null || PerfilTerreno == null || string.IsNullOrWhiteSpace(CaminhoArquivo))
+            if (AlinhamentoSelecionado == null || PerfilTerreno == null || PerfilProjeto == null || SuperficieTerreno == null || SuperficieProjeto == null || string.IsNullOrWhiteSpace(CaminhoArquivo))
             {
                 MessageBox.Show("Preencha todos os campos.", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;

@@ -115,6 +115,7 @@ namespace Zalravo
             Assert.Equal(new[] { "PC", "PT" }, eixo["eixo"].Where(p => p["PN"] != null).Select(p => (string)p["PN"]));
             Assert.Equal(new[] { "Tangente", "Circular", "Tangente" }, eixo["segmentos"].Select(s => (string)s["tipo"]));
             Assert.Equal(100.16, (double)eixo["eixo"][2]["greide"]);
+            Assert.Equal(new[] { 100.2, 100.0 }, new[] { (double)eixo["eixo"][0]["greide"], (double)eixo["eixo"][0]["perfil"] });
             Assert.Equal(140, eixo["TIN_Projeto"]["Vertices"].Count());
             Assert.Equal(138, eixo["TIN_Projeto"]["Triangles"].Count());
 
@@ -132,10 +133,11 @@ namespace Zalravo
         public void DialogoListaOQueEstaNoAlinhamentoEscolhidoEExigeOCaminho()
         {
             var db = Desenho(Superficie("Terreno", 100), (Reta("Eixo A"), Superficie("Projeto A", 95)), (Reta("Eixo B"), Superficie("Projeto B", 95)));
+            db.Add(new Profile("EG Eixo C", db.Add(Reta("Eixo C")), ProfileType.EG, (0, 100), (20, 100)));
             AcAp.Application.DocumentManager.MdiActiveDocument = new Document(db);
             using (var dlg = new SelecaoDialog(CivilApplication.ActiveDocument))
             {
-                Assert.Equal(new[] { "Eixo A", "Eixo B" }, Nomes(dlg, "Alinhamento Horizontal"));
+                Assert.Equal(new[] { "Eixo A", "Eixo B", "Eixo C" }, Nomes(dlg, "Alinhamento Horizontal"));
                 Assert.Equal("Projeto A", dlg.SuperficieProjeto.Name);
                 dlg.Controls.OfType<TextBox>().Single().Text = "eixo.zalravo";
 
@@ -149,10 +151,12 @@ namespace Zalravo
                     new Autodesk.Aec.DatabaseServices.Entity[] { dlg.AlinhamentoSelecionado, dlg.PerfilTerreno, dlg.PerfilProjeto, dlg.SuperficieTerreno, dlg.SuperficieProjeto }.Select(o => o.Name));
                 Assert.Equal("", dlg.CaminhoArquivo);
 
-                // Sem caminho: avisa e fica aberto; com ele, fecha com OK
-                var avisos = Responder(d => Exportar(d, ""), d => Exportar(d, Path.Combine(pasta, "b.zalravo")));
+                // Sem caminho, ou num eixo sem greide nem corredor: avisa e fica aberto; com tudo, fecha com OK
+                var avisos = Responder(d => Exportar(d, ""),
+                    d => { Combo(d, "Alinhamento Horizontal").SelectedIndex = 2; Exportar(d, Path.Combine(pasta, "c.zalravo")); },
+                    d => { Combo(d, "Alinhamento Horizontal").SelectedIndex = 1; Exportar(d, Path.Combine(pasta, "b.zalravo")); });
                 Assert.Equal(DialogResult.OK, Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(dlg));
-                Assert.Equal(1, avisos());
+                Assert.Equal(2, avisos());
             }
         }
 
@@ -176,6 +180,45 @@ namespace Zalravo
             Assert.Equal(Math.Round(scs.Arc.StartPoint.X, 3), (double)notaveis[5]["x"]);
             Assert.Equal(new[] { 101.0, 100.0 }, new[] { (double)notaveis[5]["greide"], (double)notaveis[5]["perfil"] });
             Assert.Equal("D", (string)exportado["segmentos"][5]["Sentido"]);
+        }
+
+        [Fact]
+        public void PontoNotavelEmEstacaRedondaOuForaDosPerfisFicaNoEixo()
+        {
+            var tangente1 = new AlignmentLine(new Point2d(0, 10), 0, 20);
+            var espiral1 = new AlignmentSpiral(tangente1.EndPoint, 0, double.PositiveInfinity, 100, 10, false);
+            var arco = new AlignmentArc(espiral1.EndPoint, espiral1.EndDirection, 100, 15, false);
+            var espiral2 = new AlignmentSpiral(arco.EndPoint, arco.EndDirection, 100, double.PositiveInfinity, 10, false);
+            var tangente2 = new AlignmentLine(espiral2.EndPoint, espiral2.EndDirection, 10);
+            var scs = new AlignmentSCS(tangente2.EndPoint, tangente2.Direction, 10, 150, 15, 10, true);
+            var eixo = new Alignment("Eixo", 0, tangente1, espiral1, arco, espiral2, tangente2, scs, new AlignmentLine(scs.EndPoint, scs.SpiralOut.EndDirection, 10));
+            // O terreno começa depois da primeira tangente e o greide acaba antes do fim da primeira espiral
+            var db = new Database();
+            db.Add(Superficie("Terreno", 100));
+            ObjectId id = db.Add(eixo);
+            db.Add(new Profile("EG", id, ProfileType.EG, (12, 100), (25, 100)));
+            db.Add(new Profile("FG", id, ProfileType.FG, (0, 101), (22, 101)));
+            db.Add(new Corridor("Corredor", new[] { id }, new[] { db.Add(Superficie("Projeto", 95)) }));
+
+            var notaveis = Exportar(db)("")["eixo"].Where(p => p["PN"] != null).ToList();
+
+            Assert.Equal(new[] { "TS", "ST", "PT", "ST", "TS", "SC", "CS", "ST" }, notaveis.Select(p => (string)p["PN"]));
+            Assert.Equal(new[] { 20.0, 30, 45, 55, 65, 75, 90, 100 }, notaveis.Select(p => (double)p["station"]));
+            Assert.Equal(new[] { 101.0, 100.0 }.Concat(Enumerable.Repeat(0.0, 14)), notaveis.SelectMany(p => new[] { (double)p["greide"], (double)p["perfil"] }));
+        }
+
+        [Fact]
+        public void CorpoAntesDoInicioOuDepoisDoFimDoEixoFicaNaEstacaDaPonta()
+        {
+            // Um corte antes do início e um aterro depois do fim de um eixo de x = 6 a x = 12
+            var terreno = new TinSurface("Terreno", new[] { new Point3d(1, 2, 100), new Point3d(5, 2, 100), new Point3d(1, 8, 100),
+                new Point3d(18, 18, 90), new Point3d(14, 18, 90), new Point3d(18, 12, 90) }, new[] { (0, 1, 2), (3, 4, 5) });
+            var eixo = new Alignment("Eixo", 0, new AlignmentLine(new Point2d(6, 10), 0, 6));
+
+            var corpos = Exportar(Desenho(terreno, (eixo, Superficie("Projeto", 95))))(" - Cortes e Aterros")["terrenos"];
+
+            Assert.Equal(new[] { "Corte 1", "Aterro 1" }, corpos.Select(t => (string)t["Nome"]));
+            Assert.Equal(new[] { 0.0, 6.0 }, corpos.Select(t => (double)t["EstacaRepresentativa"]));
         }
 
         [Fact]

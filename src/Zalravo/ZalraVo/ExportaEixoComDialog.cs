@@ -178,6 +178,8 @@ namespace Zalravo
             Editor ed = doc.Editor;
 
 
+            // Os objetos que o diálogo abre ficam abertos nesta transação até o fim da exportação
+            using (Transaction trDialogo = db.TransactionManager.StartTransaction())
             using (SelecaoDialog dlg = new SelecaoDialog(civilDoc))
             {
                 if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(dlg) == System.Windows.Forms.DialogResult.OK)
@@ -206,9 +208,9 @@ namespace Zalravo
                         al.PointLocation(estacao, 0, ref x, ref y);
 
 
-                        if (perfilterreno.Length + perfilterreno.StartingStation >= estacao && estacao > perfilterreno.StartingStation)
+                        if (perfilterreno.Length + perfilterreno.StartingStation >= estacao && estacao >= perfilterreno.StartingStation)
                             perfil = Math.Round(perfilterreno.ElevationAt(estacao), 2);
-                        if (perfilprojeto.Length + perfilprojeto.StartingStation >= estacao && estacao > perfilprojeto.StartingStation)
+                        if (perfilprojeto.Length + perfilprojeto.StartingStation >= estacao && estacao >= perfilprojeto.StartingStation)
                             sup = Math.Round(perfilprojeto.ElevationAt(estacao), 2);
 
                         var ponto = new Dictionary<string, object>
@@ -253,8 +255,8 @@ namespace Zalravo
                                     ["x"] = Math.Round(arc.StartPoint.X, 3),
                                     ["y"] = Math.Round(arc.StartPoint.Y, 3),
                                     ["PN"] = "PC",
-                                    ["greide"] = Math.Round(perfilprojeto.ElevationAt(arc.StartStation), 2),
-                                    ["perfil"] = Math.Round(perfilterreno.ElevationAt(arc.StartStation), 2)
+                                    ["greide"] = Math.Round(ElevacaoNoPerfil(perfilprojeto, arc.StartStation), 2),
+                                    ["perfil"] = Math.Round(ElevacaoNoPerfil(perfilterreno, arc.StartStation), 2)
                                 };
 
                                 // Ponto final da curva
@@ -264,8 +266,8 @@ namespace Zalravo
                                     ["x"] = Math.Round(arc.EndPoint.X, 3),
                                     ["y"] = Math.Round(arc.EndPoint.Y, 3),
                                     ["PN"] = "PT",
-                                    ["greide"] = Math.Round(perfilprojeto.ElevationAt(arc.EndStation), 2),
-                                    ["perfil"] = Math.Round(perfilterreno.ElevationAt(arc.EndStation), 2)
+                                    ["greide"] = Math.Round(ElevacaoNoPerfil(perfilprojeto, arc.EndStation), 2),
+                                    ["perfil"] = Math.Round(ElevacaoNoPerfil(perfilterreno, arc.EndStation), 2)
                                 };
 
                                 linhas.Add(pt_arc);
@@ -306,8 +308,8 @@ namespace Zalravo
                                     ["x"] = Math.Round(scs.SpiralIn.StartPoint.X, 3),
                                     ["y"] = Math.Round(scs.SpiralIn.StartPoint.Y, 3),
                                     ["PN"] = "TS",
-                                    ["greide"] = Math.Round(perfilprojeto.ElevationAt(scs.SpiralIn.StartStation), 2),
-                                    ["perfil"] = Math.Round(perfilterreno.ElevationAt(scs.SpiralIn.StartStation), 2)
+                                    ["greide"] = Math.Round(ElevacaoNoPerfil(perfilprojeto, scs.SpiralIn.StartStation), 2),
+                                    ["perfil"] = Math.Round(ElevacaoNoPerfil(perfilterreno, scs.SpiralIn.StartStation), 2)
                                 };
 
                                 // Ponto SC (início do arco circular)
@@ -317,8 +319,8 @@ namespace Zalravo
                                     ["x"] = Math.Round(scs.Arc.StartPoint.X, 3),
                                     ["y"] = Math.Round(scs.Arc.StartPoint.Y, 3),
                                     ["PN"] = "SC",
-                                    ["greide"] = Math.Round(perfilprojeto.ElevationAt(scs.Arc.StartStation), 2),
-                                    ["perfil"] = Math.Round(perfilterreno.ElevationAt(scs.Arc.StartStation), 2)
+                                    ["greide"] = Math.Round(ElevacaoNoPerfil(perfilprojeto, scs.Arc.StartStation), 2),
+                                    ["perfil"] = Math.Round(ElevacaoNoPerfil(perfilterreno, scs.Arc.StartStation), 2)
                                 };
                                 // Ponto CS (início da espiral de saída = final do arco circular)
                                 var pt_cs = new Dictionary<string, object>
@@ -327,8 +329,8 @@ namespace Zalravo
                                     ["x"] = Math.Round(scs.SpiralOut.StartPoint.X, 3),
                                     ["y"] = Math.Round(scs.SpiralOut.StartPoint.Y, 3),
                                     ["PN"] = "CS",
-                                    ["greide"] = Math.Round(perfilprojeto.ElevationAt(scs.SpiralOut.StartStation), 2),
-                                    ["perfil"] = Math.Round(perfilterreno.ElevationAt(scs.SpiralOut.StartStation), 2)
+                                    ["greide"] = Math.Round(ElevacaoNoPerfil(perfilprojeto, scs.SpiralOut.StartStation), 2),
+                                    ["perfil"] = Math.Round(ElevacaoNoPerfil(perfilterreno, scs.SpiralOut.StartStation), 2)
                                 };
 
                                 // Ponto ST (fim da espiral de saída)
@@ -338,8 +340,8 @@ namespace Zalravo
                                     ["x"] = Math.Round(scs.SpiralOut.EndPoint.X, 3),
                                     ["y"] = Math.Round(scs.SpiralOut.EndPoint.Y, 3),
                                     ["PN"] = "ST",
-                                    ["greide"] = Math.Round(perfilprojeto.ElevationAt(scs.SpiralOut.EndStation), 2),
-                                    ["perfil"] = Math.Round(perfilterreno.ElevationAt(scs.SpiralOut.EndStation), 2)
+                                    ["greide"] = Math.Round(ElevacaoNoPerfil(perfilprojeto, scs.SpiralOut.EndStation), 2),
+                                    ["perfil"] = Math.Round(ElevacaoNoPerfil(perfilterreno, scs.SpiralOut.EndStation), 2)
                                 };
                                 #endregion
                                 linhas.Add(pt_ts);
@@ -372,8 +374,8 @@ namespace Zalravo
                                     ["x"] = Math.Round(spiral.StartPoint.X, 3),
                                     ["y"] = Math.Round(spiral.StartPoint.Y, 3),
                                     ["PN"] = "TS",
-                                    ["greide"] = Math.Round(perfilprojeto.ElevationAt(spiral.StartStation), 2),
-                                    ["perfil"] = Math.Round(perfilterreno.ElevationAt(spiral.StartStation), 2)
+                                    ["greide"] = Math.Round(ElevacaoNoPerfil(perfilprojeto, spiral.StartStation), 2),
+                                    ["perfil"] = Math.Round(ElevacaoNoPerfil(perfilterreno, spiral.StartStation), 2)
                                 };
 
                                 // Ponto ST (fim da espiral)
@@ -383,8 +385,8 @@ namespace Zalravo
                                     ["x"] = Math.Round(spiral.EndPoint.X, 3),
                                     ["y"] = Math.Round(spiral.EndPoint.Y, 3),
                                     ["PN"] = "ST",
-                                    ["greide"] = Math.Round(perfilprojeto.ElevationAt(spiral.EndStation), 2),
-                                    ["perfil"] = Math.Round(perfilterreno.ElevationAt(spiral.EndStation), 2)
+                                    ["greide"] = Math.Round(ElevacaoNoPerfil(perfilprojeto, spiral.EndStation), 2),
+                                    ["perfil"] = Math.Round(ElevacaoNoPerfil(perfilterreno, spiral.EndStation), 2)
                                 };
                                 #endregion
                                 linhas.Add(pt_ts_spiral);
@@ -409,8 +411,8 @@ namespace Zalravo
                                     ["station"] = Math.Round(line.StartStation, 2),
                                     ["x"] = Math.Round(line.StartPoint.X, 3),
                                     ["y"] = Math.Round(line.StartPoint.Y, 3),
-                                    ["greide"] = line.StartStation >= perfilprojeto.StartingStation ? Math.Round(perfilprojeto.ElevationAt(line.StartStation), 2) : 0,
-                                    ["perfil"] = Math.Round(perfilterreno.ElevationAt(line.StartStation), 2)
+                                    ["greide"] = Math.Round(ElevacaoNoPerfil(perfilprojeto, line.StartStation), 2),
+                                    ["perfil"] = Math.Round(ElevacaoNoPerfil(perfilterreno, line.StartStation), 2)
                                 };
 
                                 linhas.Add(pt_line);
@@ -427,7 +429,7 @@ namespace Zalravo
                     Convert.ToDouble(a["estacainicial"]).CompareTo(Convert.ToDouble(b["estacainicial"])));
                     var linhasSemDuplicadas = linhas
                                             .GroupBy(item => item["station"])
-                                            .Select(group => group.First()) // pega o primeiro de cada estaca
+                                            .Select(group => group.FirstOrDefault(item => item.ContainsKey("PN")) ?? group.First()) // pega o ponto notável da estaca, ou o primeiro
                                             .ToList();
 
                     linhasSemDuplicadas.Sort((a, b) =>
@@ -644,7 +646,19 @@ namespace Zalravo
                             double offsetRepresentativo = 0;
 
 
-                            selAlign.StationOffset(centroide.X, centroide.Y, ref estacaRepresentativa, ref offsetRepresentativo);
+                            try
+                            {
+                                selAlign.StationOffset(centroide.X, centroide.Y, ref estacaRepresentativa, ref offsetRepresentativo);
+                            }
+                            catch (Autodesk.Civil.PointNotOnEntityException)
+                            {
+                                // Centroide antes do início ou depois do fim do alinhamento: estaca da ponta mais próxima
+                                double xInicio = 0, yInicio = 0, xFim = 0, yFim = 0;
+                                selAlign.PointLocation(selAlign.StartingStation, 0, ref xInicio, ref yInicio);
+                                selAlign.PointLocation(selAlign.EndingStation, 0, ref xFim, ref yFim);
+                                bool pertoDoInicio = Math.Pow(centroide.X - xInicio, 2) + Math.Pow(centroide.Y - yInicio, 2) < Math.Pow(centroide.X - xFim, 2) + Math.Pow(centroide.Y - yFim, 2);
+                                estacaRepresentativa = pertoDoInicio ? selAlign.StartingStation : selAlign.EndingStation;
+                            }
                             terrapleno.EstacaRepresentativa = estacaRepresentativa;
 
                         }
@@ -681,6 +695,7 @@ namespace Zalravo
                     }
 
                 }
+                trDialogo.Commit();
             }
 
         }
@@ -854,6 +869,13 @@ namespace Zalravo
             // Magnitude do vetor de área
             double area = 0.5 * cross.Length;
             return area;
+        }
+        // Cota do perfil na estaca, ou 0 onde o perfil não cobre a estaca
+        private static double ElevacaoNoPerfil(Profile perfil, double estacao)
+        {
+            if (estacao < perfil.StartingStation || estacao > perfil.StartingStation + perfil.Length)
+                return 0;
+            return perfil.ElevationAt(estacao);
         }
         private int AddVertex(Point3d pt, List<TinVertex> list, Dictionary<string, int> map, ref int index)
         {
