@@ -208,10 +208,8 @@ namespace Zalravo
                         al.PointLocation(estacao, 0, ref x, ref y);
 
 
-                        if (perfilterreno.Length + perfilterreno.StartingStation >= estacao && estacao >= perfilterreno.StartingStation)
-                            perfil = Math.Round(perfilterreno.ElevationAt(estacao), 2);
-                        if (perfilprojeto.Length + perfilprojeto.StartingStation >= estacao && estacao >= perfilprojeto.StartingStation)
-                            sup = Math.Round(perfilprojeto.ElevationAt(estacao), 2);
+                        perfil = Math.Round(ElevacaoNoPerfil(perfilterreno, estacao), 2);
+                        sup = Math.Round(ElevacaoNoPerfil(perfilprojeto, estacao), 2);
 
                         var ponto = new Dictionary<string, object>
                         {
