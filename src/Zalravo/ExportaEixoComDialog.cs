@@ -189,7 +189,7 @@ namespace Zalravo
                     Profile perfilprojeto = dlg.PerfilProjeto;
                     Autodesk.Civil.DatabaseServices.Surface terrenoSurface = dlg.SuperficieTerreno;
                     Autodesk.Civil.DatabaseServices.Surface projetoSurface = dlg.SuperficieProjeto;
-                    string caminhoTxt = dlg.CaminhoArquivo;
+                    string caminhoArquivo = dlg.CaminhoArquivo;
 
 
                     #region eixo
@@ -204,19 +204,19 @@ namespace Zalravo
                     {
 
                         double x = 0, y = 0;
-                        double perfil = 0, sup = 0;
+                        double perfil = 0, greide = 0;
                         al.PointLocation(estacao, 0, ref x, ref y);
 
 
                         perfil = Math.Round(ElevacaoNoPerfil(perfilterreno, estacao), 2);
-                        sup = Math.Round(ElevacaoNoPerfil(perfilprojeto, estacao), 2);
+                        greide = Math.Round(ElevacaoNoPerfil(perfilprojeto, estacao), 2);
 
                         var ponto = new Dictionary<string, object>
                         {
                             ["station"] = Math.Round(estacao, 3),
                             ["x"] = Math.Round(x, 3),
                             ["y"] = Math.Round(y, 3),
-                            ["greide"] = sup,
+                            ["greide"] = greide,
                             ["perfil"] = perfil
                         };
                         linhas.Add(ponto);
@@ -453,15 +453,15 @@ namespace Zalravo
                         }
                         #endregion
 
-                        Dictionary<string, object> elevations = new Dictionary<string, object>
+                        Dictionary<string, object> dadosEixo = new Dictionary<string, object>
                         {
                             ["alinhamento"] = al.Name,
                             ["eixo"] = linhasSemDuplicadas,
                             ["segmentos"] = segmentos,
                             ["TIN_Projeto"] = tinProjeto
                         };
-                        string jsonContent = JsonConvert.SerializeObject(elevations, Newtonsoft.Json.Formatting.Indented);
-                        System.IO.File.WriteAllText(caminhoTxt, jsonContent);
+                        string jsonContent = JsonConvert.SerializeObject(dadosEixo, Newtonsoft.Json.Formatting.Indented);
+                        System.IO.File.WriteAllText(caminhoArquivo, jsonContent);
                         #endregion
                         #region Geracao do TIN do terreno
                         TinSurface tinterreno = terrenoSurface as TinSurface;
@@ -572,29 +572,29 @@ namespace Zalravo
                         }
                         #endregion
                         #region Probelm
-                        List<Terrapleno> Listentrepoints = new List<Terrapleno>();
+                        List<Terrapleno> terraplenos = new List<Terrapleno>();
 
 
-                        foreach (GrupoPrisma grupos in prismasEntreTriangulos)
+                        foreach (GrupoPrisma grupo in prismasEntreTriangulos)
                         {
-                            if (grupos.VolumeTotal <= 4) continue;
+                            if (grupo.VolumeTotal <= 4) continue;
 
-                            RemoverFacesInternas(grupos);
+                            RemoverFacesInternas(grupo);
 
-                            Terrapleno terrapleno = new Terrapleno(grupos.Tipo, grupos.VolumeTotal);
+                            Terrapleno terrapleno = new Terrapleno(grupo.Tipo, grupo.VolumeTotal);
 
                             var vertexMap_real = new Dictionary<string, int>();
-                            int vertexindex_read = 0;
+                            int vertexIndex_real = 0;
 
 
-                            foreach (var face in grupos.Faces)
+                            foreach (var face in grupo.Faces)
                             {
                                 if (face.Vertices.Length == 4)
                                 {
-                                    int v0 = AddVertex(new Point3d(prismaData.Vertices[face.Vertices[0]].X, prismaData.Vertices[face.Vertices[0]].Y, prismaData.Vertices[face.Vertices[0]].Z), terrapleno.Vertices, vertexMap_real, ref vertexindex_read);
-                                    int v1 = AddVertex(new Point3d(prismaData.Vertices[face.Vertices[1]].X, prismaData.Vertices[face.Vertices[1]].Y, prismaData.Vertices[face.Vertices[1]].Z), terrapleno.Vertices, vertexMap_real, ref vertexindex_read);
-                                    int v2 = AddVertex(new Point3d(prismaData.Vertices[face.Vertices[2]].X, prismaData.Vertices[face.Vertices[2]].Y, prismaData.Vertices[face.Vertices[2]].Z), terrapleno.Vertices, vertexMap_real, ref vertexindex_read);
-                                    int v3 = AddVertex(new Point3d(prismaData.Vertices[face.Vertices[3]].X, prismaData.Vertices[face.Vertices[3]].Y, prismaData.Vertices[face.Vertices[3]].Z), terrapleno.Vertices, vertexMap_real, ref vertexindex_read);
+                                    int v0 = AddVertex(new Point3d(prismaData.Vertices[face.Vertices[0]].X, prismaData.Vertices[face.Vertices[0]].Y, prismaData.Vertices[face.Vertices[0]].Z), terrapleno.Vertices, vertexMap_real, ref vertexIndex_real);
+                                    int v1 = AddVertex(new Point3d(prismaData.Vertices[face.Vertices[1]].X, prismaData.Vertices[face.Vertices[1]].Y, prismaData.Vertices[face.Vertices[1]].Z), terrapleno.Vertices, vertexMap_real, ref vertexIndex_real);
+                                    int v2 = AddVertex(new Point3d(prismaData.Vertices[face.Vertices[2]].X, prismaData.Vertices[face.Vertices[2]].Y, prismaData.Vertices[face.Vertices[2]].Z), terrapleno.Vertices, vertexMap_real, ref vertexIndex_real);
+                                    int v3 = AddVertex(new Point3d(prismaData.Vertices[face.Vertices[3]].X, prismaData.Vertices[face.Vertices[3]].Y, prismaData.Vertices[face.Vertices[3]].Z), terrapleno.Vertices, vertexMap_real, ref vertexIndex_real);
 
                                     var novosTriangulos = TriangularizarFaceParalelogramo(v0, v1, v2, v3, terrapleno.Vertices);
                                     foreach (var tri in novosTriangulos)
@@ -603,24 +603,24 @@ namespace Zalravo
                                     }
                                 }
                             }
-                            foreach (Prisma prisma in grupos.Prismas)
+                            foreach (Prisma prisma in grupo.Prismas)
                             {
-                                int v1base = AddVertex(new Point3d(prismaData.Vertices[prisma.Base.V1].X, prismaData.Vertices[prisma.Base.V1].Y, prismaData.Vertices[prisma.Base.V1].Z), terrapleno.Vertices, vertexMap_real, ref vertexindex_read);
-                                int v2base = AddVertex(new Point3d(prismaData.Vertices[prisma.Base.V2].X, prismaData.Vertices[prisma.Base.V2].Y, prismaData.Vertices[prisma.Base.V2].Z), terrapleno.Vertices, vertexMap_real, ref vertexindex_read);
-                                int v3base = AddVertex(new Point3d(prismaData.Vertices[prisma.Base.V3].X, prismaData.Vertices[prisma.Base.V3].Y, prismaData.Vertices[prisma.Base.V3].Z), terrapleno.Vertices, vertexMap_real, ref vertexindex_read);
+                                int v1base = AddVertex(new Point3d(prismaData.Vertices[prisma.Base.V1].X, prismaData.Vertices[prisma.Base.V1].Y, prismaData.Vertices[prisma.Base.V1].Z), terrapleno.Vertices, vertexMap_real, ref vertexIndex_real);
+                                int v2base = AddVertex(new Point3d(prismaData.Vertices[prisma.Base.V2].X, prismaData.Vertices[prisma.Base.V2].Y, prismaData.Vertices[prisma.Base.V2].Z), terrapleno.Vertices, vertexMap_real, ref vertexIndex_real);
+                                int v3base = AddVertex(new Point3d(prismaData.Vertices[prisma.Base.V3].X, prismaData.Vertices[prisma.Base.V3].Y, prismaData.Vertices[prisma.Base.V3].Z), terrapleno.Vertices, vertexMap_real, ref vertexIndex_real);
 
                                 terrapleno.Faces.Add(new TinTriangle(v1base, v2base, v3base));
 
-                                int v1topo = AddVertex(new Point3d(prismaData.Vertices[prisma.Topo.V1].X, prismaData.Vertices[prisma.Topo.V1].Y, prismaData.Vertices[prisma.Topo.V1].Z), terrapleno.Vertices, vertexMap_real, ref vertexindex_read);
-                                int v2topo = AddVertex(new Point3d(prismaData.Vertices[prisma.Topo.V2].X, prismaData.Vertices[prisma.Topo.V2].Y, prismaData.Vertices[prisma.Topo.V2].Z), terrapleno.Vertices, vertexMap_real, ref vertexindex_read);
-                                int v3topo = AddVertex(new Point3d(prismaData.Vertices[prisma.Topo.V3].X, prismaData.Vertices[prisma.Topo.V3].Y, prismaData.Vertices[prisma.Topo.V3].Z), terrapleno.Vertices, vertexMap_real, ref vertexindex_read);
+                                int v1topo = AddVertex(new Point3d(prismaData.Vertices[prisma.Topo.V1].X, prismaData.Vertices[prisma.Topo.V1].Y, prismaData.Vertices[prisma.Topo.V1].Z), terrapleno.Vertices, vertexMap_real, ref vertexIndex_real);
+                                int v2topo = AddVertex(new Point3d(prismaData.Vertices[prisma.Topo.V2].X, prismaData.Vertices[prisma.Topo.V2].Y, prismaData.Vertices[prisma.Topo.V2].Z), terrapleno.Vertices, vertexMap_real, ref vertexIndex_real);
+                                int v3topo = AddVertex(new Point3d(prismaData.Vertices[prisma.Topo.V3].X, prismaData.Vertices[prisma.Topo.V3].Y, prismaData.Vertices[prisma.Topo.V3].Z), terrapleno.Vertices, vertexMap_real, ref vertexIndex_real);
                                 terrapleno.Faces.Add(new TinTriangle(v1topo, v2topo, v3topo));
 
                             }
-                            Listentrepoints.Add(terrapleno);
+                            terraplenos.Add(terrapleno);
                         }
 
-                        foreach (var terrapleno in Listentrepoints)
+                        foreach (var terrapleno in terraplenos)
                         {
                             // Dentro do foreach
                             var pontos = terrapleno.Faces
@@ -661,10 +661,10 @@ namespace Zalravo
 
                         }
 
-                        Listentrepoints.Sort((a, b) => a.EstacaRepresentativa.CompareTo(b.EstacaRepresentativa));
+                        terraplenos.Sort((a, b) => a.EstacaRepresentativa.CompareTo(b.EstacaRepresentativa));
                         int contadorCorte_real = 1;
                         int contadorAterro_real = 1;
-                        foreach (var t in Listentrepoints)
+                        foreach (var t in terraplenos)
                         {
                             if (t.Tipo == "C")
                                 t.Nome = $"Corte {contadorCorte_real++}";
@@ -676,12 +676,12 @@ namespace Zalravo
                         jsonContent = JsonConvert.SerializeObject(tinTerreno, Newtonsoft.Json.Formatting.Indented);
                         string[] arquivoSeparado =
                         {
-                            Path.Combine(Path.GetDirectoryName(caminhoTxt) ?? "", Path.GetFileNameWithoutExtension(caminhoTxt)),
-                            Path.GetExtension(caminhoTxt).TrimStart('.')
+                            Path.Combine(Path.GetDirectoryName(caminhoArquivo) ?? "", Path.GetFileNameWithoutExtension(caminhoArquivo)),
+                            Path.GetExtension(caminhoArquivo).TrimStart('.')
                         };
                         System.IO.File.WriteAllText(arquivoSeparado[0] + " - MDT." + arquivoSeparado[1], jsonContent);
 
-                        var jsonWrapper = new { terrenos = Listentrepoints };
+                        var jsonWrapper = new { terrenos = terraplenos };
 
                         jsonContent = JsonConvert.SerializeObject(jsonWrapper, Newtonsoft.Json.Formatting.Indented);
                         System.IO.File.WriteAllText(arquivoSeparado[0] + " - Cortes e Aterros." + arquivoSeparado[1], jsonContent);
@@ -928,9 +928,9 @@ namespace Zalravo
                         }
                     }
                 }
-                foreach (ObjectId subSim in civilDoc.SubassemblyCollection)
+                foreach (ObjectId subassemblyId in civilDoc.SubassemblyCollection)
                 {
-                    Subassembly sub = tr.GetObject(subSim, OpenMode.ForRead) as Subassembly;
+                    Subassembly sub = tr.GetObject(subassemblyId, OpenMode.ForRead) as Subassembly;
                     var data = new Dictionary<string, object>
                     {
                         ["Assembly ID"] = sub.AssemblyId.ToString(),
