@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Civil.ApplicationServices;
@@ -175,7 +174,6 @@ namespace Zalravo
             CivilDocument civilDoc = CivilApplication.ActiveDocument;
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             Database db = doc.Database;
-            Editor ed = doc.Editor;
 
 
             // Os objetos que o diálogo abre ficam abertos nesta transação até o fim da exportação
@@ -195,17 +193,16 @@ namespace Zalravo
                     #region eixo
                     List<Dictionary<string, object>> linhas = new List<Dictionary<string, object>>();
                     List<Dictionary<string, object>> segmentos = new List<Dictionary<string, object>>();
-                    Alignment al = selAlign;
 
-                    double estacao = al.StartingStation; // Estação inicial do alinhamento
+                    double estacao = selAlign.StartingStation; // Estação inicial do alinhamento
                     double passo = 5.0;
 
-                    while (estacao <= al.EndingStation)
+                    while (estacao <= selAlign.EndingStation)
                     {
 
                         double x = 0, y = 0;
                         double perfil = 0, greide = 0;
-                        al.PointLocation(estacao, 0, ref x, ref y);
+                        selAlign.PointLocation(estacao, 0, ref x, ref y);
 
 
                         perfil = Math.Round(ElevacaoNoPerfil(perfilterreno, estacao), 2);
@@ -225,7 +222,7 @@ namespace Zalravo
                     }
 
 
-                    foreach (AlignmentEntity entity in al.Entities)
+                    foreach (AlignmentEntity entity in selAlign.Entities)
                     {
 
                         switch (entity.EntityType)
@@ -455,7 +452,7 @@ namespace Zalravo
 
                         Dictionary<string, object> dadosEixo = new Dictionary<string, object>
                         {
-                            ["alinhamento"] = al.Name,
+                            ["alinhamento"] = selAlign.Name,
                             ["eixo"] = linhasSemDuplicadas,
                             ["segmentos"] = segmentos,
                             ["TIN_Projeto"] = tinProjeto
@@ -865,8 +862,7 @@ namespace Zalravo
             Vector3d cross = v1.CrossProduct(v2);
 
             // Magnitude do vetor de área
-            double area = 0.5 * cross.Length;
-            return area;
+            return 0.5 * cross.Length;
         }
         // Cota do perfil na estaca, ou 0 onde o perfil não cobre a estaca
         private static double ElevacaoNoPerfil(Profile perfil, double estacao)
@@ -895,7 +891,6 @@ namespace Zalravo
         public void ListarAssemblies()
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
-            Editor ed = doc.Editor;
             Database db = doc.Database;
 
             CivilDocument civilDoc = CivilApplication.ActiveDocument;
@@ -921,8 +916,8 @@ namespace Zalravo
                         {
                             var props_sub = new Dictionary<string, object>
                             {
-                                {"Subassembly Name", (ent as Subassembly).Name},
-                                {"Subassembly Id", (ent as Subassembly).Id.ToString() },
+                                {"Subassembly Name", sub.Name},
+                                {"Subassembly Id", sub.Id.ToString() },
                             };
                             ListasAssembly.Add(props_sub);
                         }

@@ -157,8 +157,7 @@ namespace Zalravo
                                     // Listar superfícies geradas pelo corredor
                                     foreach (CorridorSurface cs in corr.CorridorSurfaces)
                                     {
-                                        ObjectId surfId = cs.SurfaceId;
-                                        var surf_proj = trAtual.GetObject(surfId, OpenMode.ForRead) as Surface;
+                                        var surf_proj = trAtual.GetObject(cs.SurfaceId, OpenMode.ForRead) as Surface;
                                         if (surf_proj != null)
                                         {
                                             comboSuperficieProjeto.Items.Add(surf_proj);
@@ -170,8 +169,7 @@ namespace Zalravo
                         }
 
                         // Superfícies de terreno (listar apenas TINs)
-                        var surfacesIds = civDoc.GetSurfaceIds();
-                        foreach (ObjectId surfId in surfacesIds)
+                        foreach (ObjectId surfId in civDoc.GetSurfaceIds())
                         {
                             var surf = trAtual.GetObject(surfId, OpenMode.ForRead) as Surface;
                             if (surf != null)

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.ApplicationServices
@@ -23,7 +22,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public class Document
     {
         public Database Database { get; }
-        public Editor Editor { get; } = new Editor();
 
         public Document(Database database)
         {
@@ -42,13 +40,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
     public static class Application
     {
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
-    }
-}
-
-namespace Autodesk.AutoCAD.EditorInput
-{
-    public class Editor
-    {
     }
 }
 
