@@ -295,7 +295,7 @@ namespace Zalravo
                                     ["Direction Inicial"] = scs.SpiralIn.StartDirection,
                                     ["Direction Final"] = scs.SpiralOut.EndDirection
                                 };
-                                #region speciral
+                                #region espiral
                                 // Ponto TS (início da espiral de entrada)
                                 var pt_ts = new Dictionary<string, object>
                                 {
@@ -361,7 +361,7 @@ namespace Zalravo
                                     ["Direction Inicial"] = spiral.StartDirection,
                                     ["Direction Final"] = spiral.EndDirection
                                 };
-                                #region speciral
+                                #region espiral
                                 // Ponto TS (início da espiral de entrada)
                                 var pt_ts_spiral = new Dictionary<string, object>
                                 {
@@ -568,7 +568,7 @@ namespace Zalravo
 
                         }
                         #endregion
-                        #region Probelm
+                        #region Cortes e aterros
                         List<Terrapleno> terraplenos = new List<Terrapleno>();
 
 
@@ -619,7 +619,6 @@ namespace Zalravo
 
                         foreach (var terrapleno in terraplenos)
                         {
-                            // Dentro do foreach
                             var pontos = terrapleno.Faces
                                 .SelectMany(f => new[] { f.V1, f.V2, f.V3 })
                                 .Distinct()
